@@ -48,7 +48,7 @@ public class MainMenuUI : MonoBehaviour
             UIPanelStack.Instance.ClearStack();
 
             // 3. 【让管家去接管一切！】：调用封装好的标准连接方法
-            networkManager.StartMatch(isServer: false, serverIP: serverIP, mapAddress: networkManager.defaultMapAddress).Forget();
+            networkManager.StartMatch(isHost: false, ip: serverIP, mapToLoad: networkManager.defaultMapAddress).Forget();
         }
         else
         {
