@@ -177,8 +177,8 @@ public class PlayerHealth : NetworkBehaviour
         }
         if (_weaponManager != null && _weaponManager.currentWeapon != null) {
             Weapon gun = _weaponManager.currentWeapon;
-            gun.currentAmmo.Value = gun.maxMagazineAmmo;
             gun.totalReserveAmmo.Value = gun.startingReserveAmmo;
+            gun.currentAmmo.Value = gun.maxMagazineAmmo;
         }
     }
 

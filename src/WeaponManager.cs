@@ -466,8 +466,9 @@ public void RpcRefillAmmo()
 
     // 正正经经的搬运：从后备仓库（totalReserve）拿走缺的数量，塞进弹匣（currentAmmo）
     int transferAmount = Mathf.Min(ammoNeeded, reserve);
-    currentWeapon.currentAmmo.Value += transferAmount;
+    // 先扣后备再补弹匣：HUD 只订阅 currentAmmo，刷新时读到的后备弹药必须已是新值
     currentWeapon.totalReserveAmmo.Value -= transferAmount;
+    currentWeapon.currentAmmo.Value += transferAmount;
 }
 
     private class RaycastHitComparer : IComparer<RaycastHit>

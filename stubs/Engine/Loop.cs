@@ -40,11 +40,14 @@ namespace UnityEngine
         public static void Run()
         {
             var clock = System.Diagnostics.Stopwatch.StartNew();
+            double next = 0;
             while (!_quit)
             {
                 Step();
-                var ahead = TimeSpan.FromSeconds(FrameCount * FrameTime) - clock.Elapsed;
-                if (ahead > TimeSpan.Zero) Thread.Sleep(ahead);
+                next += FrameTime;
+                double now = clock.Elapsed.TotalSeconds;
+                if (next > now) Thread.Sleep(TimeSpan.FromSeconds(next - now));
+                else if (now - next > 0.1) next = now; // a slow frame is not caught up on, as in Unity
             }
             Quitting?.Invoke();
         }

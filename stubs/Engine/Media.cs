@@ -73,12 +73,13 @@ namespace UnityEngine
         public bool loop, playOnAwake = true;
         public float spatialBlend, maxDistance = 500f, pitch = 1f, volume = 1f;
         float _playStart = float.NegativeInfinity;
+        bool _played;
         readonly List<(AudioClip clip, float end)> _oneShots = new List<(AudioClip, float)>();
 
-        public void Play() => _playStart = Time.time;
-        public void Stop() { _playStart = float.NegativeInfinity; _oneShots.Clear(); }
+        public void Play() { _playStart = Time.time; _played = true; }
+        public void Stop() { _played = false; _oneShots.Clear(); }
         public void PlayOneShot(AudioClip c, float volumeScale = 1f) { if (c != null) _oneShots.Add((c, Time.time + c.length)); }
-        bool ClipPlaying => clip != null && _playStart <= Time.time && (loop || Time.time - _playStart < clip.length);
+        bool ClipPlaying => _played && clip != null && (loop || Time.time - _playStart < clip.length);
         public bool isPlaying => ClipPlaying || _oneShots.Any(o => o.end > Time.time);
         internal IEnumerable<string> PlayingClips() =>
             (ClipPlaying ? new[] { clip.name } : new string[0]).Concat(_oneShots.Where(o => o.end > Time.time).Select(o => o.clip.name));

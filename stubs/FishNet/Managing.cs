@@ -28,7 +28,6 @@ namespace FishNet
         public static TimeManager TimeManager => NetworkManager?.TimeManager;
         public static bool IsServerStarted => ServerManager != null && ServerManager.Started;
         public static bool IsClientStarted => ClientManager != null && ClientManager.Started;
-        public static bool IsHostStarted => IsServerStarted && IsClientStarted;
     }
 }
 
@@ -43,8 +42,6 @@ namespace FishNet.Managing
         public TimeManager TimeManager { get; private set; }
         public FishNet.Component.ColliderRollback.RollbackManager RollbackManager { get; private set; }
         public FishNet.Managing.Object.PrefabObjects SpawnablePrefabs { get; private set; }
-        public bool IsServerStarted => ServerManager.Started;
-        public bool IsClientStarted => ClientManager.Started;
 
         private void Awake()
         {
@@ -87,7 +84,6 @@ namespace FishNet.Managing.Object
     public class PrefabObjects
     {
         readonly List<NetworkObject> _prefabs = new List<NetworkObject>();
-        public int GetObjectCount() => _prefabs.Count;
 
         public void AddObject(NetworkObject networkObject, bool asServer = true, bool asClient = true)
         {

@@ -24,11 +24,6 @@ namespace FishNet.Connection
         internal Link Link;   // the socket of a remote client, on the server; null for a host's own client
         public NetworkConnection(int clientId) { ClientId = clientId; }
 
-        public bool IsLocalClient
-        {
-            get { var c = InstanceFinder.ClientManager; return c != null && c.Connection != null && c.Connection.ClientId == ClientId; }
-        }
-
         /// <summary>The first spawned object this connection owns (the server's table where the server runs).</summary>
         public NetworkObject FirstObject
         {
@@ -123,13 +118,10 @@ namespace FishNet.Object
         public bool IsServerInitialized => NetworkObject != null && NetworkObject.IsServerInitialized;
         public bool IsClientInitialized => NetworkObject != null && NetworkObject.IsClientInitialized;
         public bool IsServerOnlyInitialized => IsServerInitialized && !IsClientInitialized;
-        public bool IsHostInitialized => IsServerInitialized && IsClientInitialized;
         public bool IsServerStarted => InstanceFinder.IsServerStarted;
         public bool IsClientStarted => InstanceFinder.IsClientStarted;
         public int OwnerId => NetworkObject != null ? NetworkObject.OwnerId : -1;
         public NetworkConnection Owner => NetworkObject != null ? NetworkObject.Owner : null;
-        public int ObjectId => NetworkObject != null ? NetworkObject.ObjectId : -1;
-        public NetworkManager NetworkManager => InstanceFinder.NetworkManager;
         public ServerManager ServerManager => InstanceFinder.ServerManager;
         public ClientManager ClientManager => InstanceFinder.ClientManager;
         public TimeManager TimeManager => InstanceFinder.TimeManager;

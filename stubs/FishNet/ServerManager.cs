@@ -145,6 +145,7 @@ namespace FishNet.Managing.Server
             nob.IsServerInitialized = true;
             foreach (var b in nob.Behaviours) Wire.Try(b.OnStartServer);
             if (!nob.IsServerInitialized) return;   // despawned while starting
+            Debug.Log($"[Server] spawned {go.name} as object {nob.ObjectId}, owner {nob.OwnerId}");
             if (nob.PrefabId < 0) Debug.LogWarning($"[Server] {go.name} is not a registered prefab: clients will not see it");
             else { nob.Sent = true; SendToClients(SpawnMessage(nob)); }
             var client = _nm.ClientManager;
@@ -158,13 +159,7 @@ namespace FishNet.Managing.Server
             return Wire.Pack(Msg.Spawn, values.ToArray());
         }
 
-        public void Despawn(GameObject go)
-        {
-            var nob = go == null ? null : go.GetComponent<NetworkObject>();
-            if (nob != null) Despawn(nob);
-        }
-
-        public void Despawn(NetworkObject nob)
+        internal void Despawn(NetworkObject nob)
         {
             if (ReferenceEquals(nob, null)) return;
             if (nob == null) { Objects.Remove(nob.ObjectId); return; }   // destroyed without a despawn
@@ -185,9 +180,6 @@ namespace FishNet.Managing.Server
             Action<NetworkConnection, object> call = (c, o) => handler(c, (T)o, Channel.Reliable);
             _broadcasts[key] = _broadcasts.TryGetValue(key, out var had) ? (typeof(T), had.handler + call) : (typeof(T), call);
         }
-
-        public void UnregisterBroadcast<T>(Action<NetworkConnection, T, Channel> handler) where T : struct, IBroadcast =>
-            _broadcasts.Remove(typeof(T).FullName);
 
         internal void ReceiveBroadcast(NetworkConnection from, string typeName, object message)
         {

@@ -2,7 +2,6 @@
 // spawned object raise OnChange(asServer: true), go to the clients, and raise OnChange(asServer: false)
 // there (on a host, on the same object). Before spawn a change is only stored.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using FishNet.Transporting;
@@ -87,7 +86,7 @@ namespace FishNet.Object.Synchronizing
         public override string ToString() => _value?.ToString();
     }
 
-    public class SyncList<T> : SyncBase, IEnumerable<T>
+    public class SyncList<T> : SyncBase
     {
         public delegate void SyncListChanged(SyncListOperation op, int index, T oldItem, T newItem, bool asServer);
         public event SyncListChanged OnChange;
@@ -156,8 +155,5 @@ namespace FishNet.Object.Synchronizing
             }
             Raise(op, index, old, item, false);
         }
-
-        public IEnumerator<T> GetEnumerator() => _list.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => _list.GetEnumerator();
     }
 }

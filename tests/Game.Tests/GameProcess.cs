@@ -10,13 +10,15 @@ using Xunit;
 /// <summary>Runs the built game as a player or server would, feeding device commands and reading what it prints.</summary>
 public sealed class GameProcess : IDisposable
 {
+    /// <summary>Every process a test started; the test's Dispose ends them, even after a failed step.</summary>
+    public static readonly System.Collections.Generic.List<GameProcess> Started = new System.Collections.Generic.List<GameProcess>();
     readonly Process _process;
     readonly StringBuilder _output = new StringBuilder();
     int _read;
     public readonly string Home;
 
     public static readonly string GameDll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
-        "../../../../../src/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Parent.Name, "net10.0/Game.dll"));
+        "../../../../../src/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0/Game.dll"));
 
     public GameProcess(string args, string home = null)
     {
@@ -30,6 +32,7 @@ public sealed class GameProcess : IDisposable
         _process = Process.Start(info);
         _process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_output) _output.Append(e.Data).Append('\n'); };
         _process.BeginOutputReadLine();
+        Started.Add(this);
     }
 
     public static GameProcess Player(string home = null) => new GameProcess("-ip 127.0.0.1", home);
@@ -81,7 +84,7 @@ public sealed class GameProcess : IDisposable
 
     public void Dispose()
     {
-        if (!_process.HasExited) { _process.Kill(true); _process.WaitForExit(); }
-        _process.Dispose();
+        try { if (!_process.HasExited) { _process.Kill(true); _process.WaitForExit(); } }
+        catch (System.InvalidOperationException) { }
     }
 }
