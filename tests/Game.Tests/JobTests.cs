@@ -119,8 +119,8 @@ public class JobTests : System.IDisposable
                 string own = client.Screen();
                 Assert.Contains($"RedSeat1 [text \"<color=#FFFFFF>*</color>{Red}红队01</color> <size=80%>(我)</size> <color=yellow>[待命]</color>\"", own);
                 Assert.Contains($"BlueSeat1 [text \"{Blue}蓝队01</color> <color=yellow>[待命]</color>\"", own);
-                client.Do("click RedSeat2; wait 0.5");
-                string seen = host.Screen();
+                client.Do("click RedSeat2; wait 0.3").Screen();
+                string seen = host.Do("wait 0.2").Screen();
                 Assert.Contains("RedSeat1 [text \"<color=#FFFFFF80>待加入...", seen);
                 Assert.Contains($"RedSeat2 [text \"{Red}红队02</color>", seen);
                 Assert.Contains("(我)", seen.Substring(seen.IndexOf("BlueSeat1")));
@@ -399,16 +399,17 @@ public class JobTests : System.IDisposable
     }
 
     [Fact]
-    public void TeamVisuals_NoneForSelfRedForEnemy()
+    public void TeamVisuals_NoneForSelfBlueForAllyRedForEnemy()
     {
         var (host, client) = Battle();
-        using (host) using (client)
-        {
-            client.Do("wait 0.6");
-            string screen = client.Screen();
-            Assert.Contains("Body [render pos=(-0.50, 0.00, 3.00) _RimColor=#00000000 _RimPower=3.0", screen);
-            Assert.Contains("Body [render pos=(0.00, 0.00, -3.00) _RimColor=#FF0000FF _RimPower=4.0", screen);
-        }
+        var ally = GameProcess.Player().Do("wait 0.3; click JoinButton; click JoinRoom1Button");
+        ally.WaitFor("connected as 2");
+        ally.Do("wait 2; click BlueSeat2; wait 0.3; click StartGameButton");
+        ally.WaitFor("已空投至基地阵列 1");
+        string screen = client.Do("wait 0.6").Screen();
+        Assert.Contains("Body [render pos=(-0.50, 0.00, 3.00) _RimColor=#00000000 _RimPower=3.0", screen);
+        Assert.Contains("Body [render pos=(0.00, 0.00, -3.00) _RimColor=#FF0000FF _RimPower=4.0", screen);
+        Assert.Contains("Body [render pos=(4.00, 0.00, -3.00) _RimColor=#3399FFFF _RimPower=6.0", host.Do("wait 0.6").Screen());
     }
 
     [Fact]
