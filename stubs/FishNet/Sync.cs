@@ -8,7 +8,7 @@ using FishNet.Transporting;
 
 namespace FishNet.Object.Synchronizing
 {
-    public enum SyncListOperation { Add, Insert, Set, RemoveAt, Clear, Complete }
+    public enum SyncListOperation { Add, Set, Clear }
 
     public abstract class SyncBase
     {

@@ -384,12 +384,15 @@ public class JobTests : System.IDisposable
     }
 
     [Fact]
-    public void Camera_OrbitsClampsPitchAndStaysAboveTheMap()
+    public void Camera_RecoilRecoversPitchIsClampedAndMapPullsItIn()
     {
         var (host, client) = Battle();
         using (host) using (client)
         {
-            Assert.Contains("camera pos=(-0.50, 2.00, -5.69) fov=70.0", host.Screen());
+            const string rest = "camera pos=(-0.50, 2.00, -5.69) fov=70.0";
+            Assert.Contains(rest, host.Screen());
+            Assert.DoesNotContain(rest, host.Do("key Alpha2; wait 1; mouse 0 down; mouse 0 up; wait 0.1").Screen());
+            Assert.Contains(rest, host.Do("wait 1.5").Screen());
             host.Do("axis Mouse Y 400; wait 0.05; axis Mouse Y 0; wait 0.2");
             string low = host.Screen();
             Assert.Matches("camera pos=\\([-0-9.]+, 0\\.[0-9]+, ", low);
