@@ -80,6 +80,15 @@ public sealed class GameProcess : IDisposable
         return upTo.Substring(upTo.LastIndexOf("=== screen", StringComparison.Ordinal));
     }
 
+    /// <summary>Every screen, a tenth of a second apart, for a while: for what shows only briefly.</summary>
+    public string Watch(double seconds)
+    {
+        Do(string.Join("; ", System.Linq.Enumerable.Repeat("screen; wait 0.1", (int)(seconds * 10))) + "; screen");
+        string seen = "";
+        for (int i = 0; i <= (int)(seconds * 10); i++) seen += WaitFor("=== end");
+        return seen;
+    }
+
     public bool Exited(int seconds = 10) => _process.WaitForExit(seconds * 1000);
 
     public void Dispose()

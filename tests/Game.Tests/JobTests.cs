@@ -237,11 +237,11 @@ public class JobTests : System.IDisposable
         var (host, client) = Battle();
         using (host) using (client)
         {
-            host.Do("key Alpha2; wait 1; " + AimTorso + "; " + Shots(1) + "; wait 0.1");
+            host.Do("key Alpha2; wait 1; " + AimTorso + "; " + Shots(1));
+            string seen = client.Watch(2);
             Assert.Contains("AmmoText [text \"29 <size=60%>/ 360</size>\"", host.Screen());
-            string hit = client.Screen();
-            Assert.Contains("HealthText [text \"80 / 100\"", hit);
-            Assert.Contains("Rifle [audio RifleShot", hit);
+            Assert.Contains("HealthText [text \"80 / 100\"", seen);
+            Assert.Contains("Rifle [audio RifleShot", seen);
         }
     }
 
@@ -271,13 +271,13 @@ public class JobTests : System.IDisposable
         var (host, client) = Battle();
         using (host) using (client)
         {
-            host.Do("key Alpha2; wait 1; " + AimTorso + "; " + Shots(4)).Screen();
-            string hurt = client.Do("wait 0.1").Screen();
+            host.Do("key Alpha2; wait 1; " + AimTorso + "; " + Shots(4));
+            string hurt = client.Watch(6);
             Assert.Contains("HealthText [text \"20 / 100\" color=#FF0000FF]", hurt);
             Assert.Matches("DamageOverlay \\[image color=#FF0000(?!00)", hurt);
             Assert.Contains("[audio TakeDamage", hurt);
             host.Do(Shots(1)).Screen();
-            string dead = client.Do("wait 0.3").Screen();
+            string dead = client.Do("wait 0.2").Screen();
             Assert.DoesNotContain("HealthText", dead);
             client.Do("wait 3");
             string back = client.Screen();
