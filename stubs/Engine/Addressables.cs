@@ -13,7 +13,6 @@ namespace UnityEngine.AddressableAssets
         internal AsyncOperationHandle(Task<T> t) { _task = t; }
         public TaskAwaiter<T> GetAwaiter() => _task.GetAwaiter();
         public UniTask<T> ToUniTask() => new UniTask<T>(_task);
-        public bool IsDone => _task.IsCompleted;
         public T Result => _task.Result;
     }
 

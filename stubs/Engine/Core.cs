@@ -42,7 +42,6 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>() where T : Object => Scene.ActiveComponents<T>().FirstOrDefault();
         public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T[] FindObjectsOfType<T>() where T : Object => Scene.ActiveComponents<T>().ToArray();
     }
 
     public partial class ScriptableObject : Object { }
@@ -198,7 +197,7 @@ namespace UnityEngine
 
     public sealed class Coroutine { internal MonoBehaviour owner; internal IEnumerator routine; }
 
-    public partial class Transform : Component, IEnumerable
+    public partial class Transform : Component
     {
         internal readonly List<Transform> _children = new List<Transform>();
         private Transform _parent;
@@ -208,9 +207,6 @@ namespace UnityEngine
 
         public Transform parent { get => _parent; set => SetParent(value); }
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => _children.Count;
-        public Transform GetChild(int i) => _children[i];
-        public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
 
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
         public Quaternion rotation
@@ -224,7 +220,6 @@ namespace UnityEngine
             set => localPosition = _parent == null ? value : _parent.InverseTransformPoint(value);
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;

@@ -25,22 +25,21 @@ namespace UnityEngine
 
     public static partial class Input
     {
-        static readonly HashSet<KeyCode> _held = new HashSet<KeyCode>(), _down = new HashSet<KeyCode>(), _up = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> _held = new HashSet<KeyCode>(), _down = new HashSet<KeyCode>();
         static readonly bool[] _mouse = new bool[3], _mouseDown = new bool[3], _mouseUp = new bool[3];
         static readonly Dictionary<string, float> _axes = new Dictionary<string, float>();
 
         public static bool GetKey(KeyCode k) => _held.Contains(k) || _down.Contains(k);
         public static bool GetKeyDown(KeyCode k) => _down.Contains(k);
-        public static bool GetKeyUp(KeyCode k) => _up.Contains(k);
         public static bool GetMouseButton(int b) => _mouse[b] || _mouseDown[b];
         public static bool GetMouseButtonDown(int b) => _mouseDown[b];
         public static bool GetMouseButtonUp(int b) => _mouseUp[b];
         public static float GetAxis(string name) => _axes.TryGetValue(name, out var v) ? v : 0f;
 
-        internal static void EndFrame() { _down.Clear(); _up.Clear(); Array.Clear(_mouseDown); Array.Clear(_mouseUp); }
+        internal static void EndFrame() { _down.Clear(); Array.Clear(_mouseDown); Array.Clear(_mouseUp); }
         internal static void Press(KeyCode k) => _down.Add(k);
         internal static void Hold(KeyCode k) { if (_held.Add(k)) _down.Add(k); }
-        internal static void Release(KeyCode k) { if (_held.Remove(k)) _up.Add(k); }
+        internal static void Release(KeyCode k) => _held.Remove(k);
         internal static void Mouse(int b, bool down) { if (_mouse[b] == down) return; _mouse[b] = down; (down ? _mouseDown : _mouseUp)[b] = true; }
         internal static void SetAxis(string name, float v) => _axes[name] = v;
     }

@@ -30,7 +30,6 @@ namespace UnityEngine
             _floats[n] = dampTime <= 0 ? v : Mathf.Lerp(GetFloat(n), v, deltaTime / dampTime);
         public float GetFloat(string n) => _floats.TryGetValue(n, out var v) ? v : 0f;
         public void SetBool(string n, bool v) => _bools[n] = v;
-        public bool GetBool(string n) => _bools.TryGetValue(n, out var v) && v;
         public void ResetTrigger(string n) => _triggers.Remove(n);
         public void SetTrigger(string n)
         {
@@ -93,8 +92,6 @@ namespace UnityEngine
         public bool HasProperty(string n) => _props.ContainsKey(n);
         public void SetColor(string n, Color c) => _props[n] = c;
         public void SetFloat(string n, float f) => _props[n] = f;
-        public Color GetColor(string n) => _props.TryGetValue(n, out var v) && v is Color c ? c : default;
-        public float GetFloat(string n) => _props.TryGetValue(n, out var v) && v is float f ? f : 0f;
         public override string ToString() => string.Join(" ", _props.Where(p => p.Value != null).Select(p => $"{p.Key}={(p.Value is float f ? f.ToString("F1") : p.Value)}"));
     }
 

@@ -14,7 +14,6 @@ namespace UnityEngine.Events
     {
         List<UnityAction> _listeners = new List<UnityAction>();
         public void AddListener(UnityAction a) => _listeners.Add(a);
-        public void RemoveListener(UnityAction a) => _listeners.Remove(a);
         public void Invoke() { foreach (var a in _listeners.ToArray()) a(); }
         internal override UnityEventBase Copy() { var e = (UnityEvent)MemberwiseClone(); e._listeners = new List<UnityAction>(_listeners); return e; }
     }
@@ -22,7 +21,6 @@ namespace UnityEngine.Events
     {
         List<UnityAction<T0>> _listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> a) => _listeners.Add(a);
-        public void RemoveListener(UnityAction<T0> a) => _listeners.Remove(a);
         public void Invoke(T0 v) { foreach (var a in _listeners.ToArray()) a(v); }
         internal override UnityEventBase Copy() { var e = (UnityEvent<T0>)MemberwiseClone(); e._listeners = new List<UnityAction<T0>>(_listeners); return e; }
     }
@@ -112,8 +110,6 @@ namespace UnityEngine.Pool
         readonly Action<T> _onGet, _onRelease, _onDestroy;
         readonly bool _check;
         readonly int _max;
-        public int CountAll { get; private set; }
-        public int CountInactive => _free.Count;
 
         public ObjectPool(Func<T> createFunc, Action<T> actionOnGet = null, Action<T> actionOnRelease = null, Action<T> actionOnDestroy = null,
             bool collectionCheck = true, int defaultCapacity = 10, int maxSize = 10000)
@@ -123,7 +119,7 @@ namespace UnityEngine.Pool
         {
             T item;
             if (_free.Count > 0) item = _free.Pop();
-            else { item = _create(); CountAll++; }
+            else item = _create();
             _onGet?.Invoke(item);
             return item;
         }
@@ -133,7 +129,7 @@ namespace UnityEngine.Pool
             if (_check && _free.Contains(item)) throw new InvalidOperationException("Trying to release an object that has already been released to the pool.");
             _onRelease?.Invoke(item);
             if (_free.Count < _max) _free.Push(item);
-            else { CountAll--; _onDestroy?.Invoke(item); }
+            else _onDestroy?.Invoke(item);
         }
     }
 }

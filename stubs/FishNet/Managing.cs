@@ -106,7 +106,7 @@ namespace FishNet.Managing.Timing
         public uint Tick => (uint)(Time.time * TickRate);
         public EstimatedTick LastPacketTick { get; }
         public TimeManager() { LastPacketTick = new EstimatedTick(this); }
-        public PreciseTick GetPreciseTick(uint tick) => new PreciseTick(tick, 0);
+        public PreciseTick GetPreciseTick(uint tick) => new PreciseTick(tick);
     }
 
     public class EstimatedTick
@@ -119,14 +119,13 @@ namespace FishNet.Managing.Timing
     public struct PreciseTick
     {
         public uint Tick;
-        public double PercentAsDouble;
-        public PreciseTick(uint tick, double percent) { Tick = tick; PercentAsDouble = percent; }
+        public PreciseTick(uint tick) { Tick = tick; }
     }
 }
 
 namespace FishNet.Component.ColliderRollback
 {
-    public enum RollbackPhysicsType { Physics, Physics2D }
+    public enum RollbackPhysicsType { Physics }
 
     /// <summary>Nothing to undo: on loopback the server already sees what the client saw.</summary>
     public class RollbackManager
@@ -152,8 +151,8 @@ namespace FishNet.Transporting
         public ushort GetPort() => _port;
     }
 
-    public enum Channel { Reliable, Unreliable }
-    public enum LocalConnectionState { Stopped, Starting, Started, Stopping }
+    public enum Channel { Reliable }
+    public enum LocalConnectionState { Stopped, Starting, Started }
     public enum RemoteConnectionState { Stopped, Started }
 
     public struct ServerConnectionStateArgs
@@ -171,7 +170,6 @@ namespace FishNet.Transporting
     public struct RemoteConnectionStateArgs
     {
         public RemoteConnectionState ConnectionState;
-        public int ConnectionId;
-        public RemoteConnectionStateArgs(RemoteConnectionState state, int connectionId) { ConnectionState = state; ConnectionId = connectionId; }
+        public RemoteConnectionStateArgs(RemoteConnectionState state) { ConnectionState = state; }
     }
 }

@@ -109,7 +109,7 @@ namespace FishNet.Managing.Server
                 foreach (var nob in Objects.Values) if (nob != null && nob.Sent) conn.Link.Send(SpawnMessage(nob));
             }
             Debug.Log($"[Server] client {conn.ClientId} connected");
-            Wire.Try(() => OnRemoteConnectionState?.Invoke(conn, new RemoteConnectionStateArgs(RemoteConnectionState.Started, conn.ClientId)));
+            Wire.Try(() => OnRemoteConnectionState?.Invoke(conn, new RemoteConnectionStateArgs(RemoteConnectionState.Started)));
         }
 
         /// <summary>A client left: it is forgotten and what it owned is despawned.</summary>
@@ -119,7 +119,7 @@ namespace FishNet.Managing.Server
             Clients.Remove(conn.ClientId);
             conn.Link?.Close();
             Debug.Log($"[Server] client {conn.ClientId} disconnected");
-            Wire.Try(() => OnRemoteConnectionState?.Invoke(conn, new RemoteConnectionStateArgs(RemoteConnectionState.Stopped, conn.ClientId)));
+            Wire.Try(() => OnRemoteConnectionState?.Invoke(conn, new RemoteConnectionStateArgs(RemoteConnectionState.Stopped)));
             foreach (var nob in Objects.Values.Where(o => o.OwnerId == conn.ClientId).ToList()) Despawn(nob);
         }
 

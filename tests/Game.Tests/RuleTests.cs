@@ -119,10 +119,10 @@ public class RuleTests
         Call(room, "CmdToggleReady", b, "Player_2", null);
         Call(room, "CmdStartGame", a, (object)null);
         var leave = typeof(RoomManager).GetMethod("HandleRemoteConnectionState", BindingFlags.Instance | BindingFlags.NonPublic);
-        leave.Invoke(room, new object[] { a, new RemoteConnectionStateArgs(RemoteConnectionState.Stopped, 1) });
+        leave.Invoke(room, new object[] { a, new RemoteConnectionStateArgs(RemoteConnectionState.Stopped) });
         Assert.Equal(("", 0), (room.playerSlots[0], room.playerStates[0]));
         Assert.True(room.isGameStarted.Value);
-        leave.Invoke(room, new object[] { b, new RemoteConnectionStateArgs(RemoteConnectionState.Stopped, 2) });
+        leave.Invoke(room, new object[] { b, new RemoteConnectionStateArgs(RemoteConnectionState.Stopped) });
         Assert.False(room.isGameStarted.Value);
     }
 
