@@ -78,8 +78,7 @@ namespace FishNet.Managing.Client
         void Failed()
         {
             _connecting = false;
-            _link?.Close();
-            _link = null;
+            CloseSockets();
             Debug.Log("[Client] connection failed");
             Raise(LocalConnectionState.Stopped);
         }
@@ -105,8 +104,7 @@ namespace FishNet.Managing.Client
             }
             else
             {
-                _link?.Close();
-                _link = null;
+                CloseSockets();
                 foreach (var nob in _objects.Values.ToList())
                 {
                     StopObject(nob);

@@ -44,8 +44,6 @@ namespace FishNet.Connection
             var own = nm?.ClientManager.Connection;
             return own != null && own.ClientId == id ? own : new NetworkConnection(id);
         }
-
-        public override string ToString() => $"Id [{ClientId}]";
     }
 }
 
@@ -119,7 +117,6 @@ namespace FishNet.Object
         public bool IsClientInitialized => NetworkObject != null && NetworkObject.IsClientInitialized;
         public bool IsServerOnlyInitialized => IsServerInitialized && !IsClientInitialized;
         public bool IsServerStarted => InstanceFinder.IsServerStarted;
-        public bool IsClientStarted => InstanceFinder.IsClientStarted;
         public int OwnerId => NetworkObject != null ? NetworkObject.OwnerId : -1;
         public NetworkConnection Owner => NetworkObject != null ? NetworkObject.Owner : null;
         public ServerManager ServerManager => InstanceFinder.ServerManager;
@@ -133,14 +130,13 @@ namespace FishNet.Object
             get
             {
                 if (_syncs != null) return _syncs;
-                int behaviourIndex = NetworkObject != null ? Array.IndexOf(NetworkObject.Behaviours, this) : -1;
                 _syncs = Rpc.SyncFields(GetType()).Select(f => (SyncBase)f.GetValue(this)).ToArray();
-                for (int i = 0; i < _syncs.Length; i++) _syncs[i]?.Bind(this, behaviourIndex, i);
+                for (int i = 0; i < _syncs.Length; i++) _syncs[i]?.Bind(this, BehaviourIndex, i);
                 return _syncs;
             }
         }
 
-        internal int BehaviourIndex => Array.IndexOf(NetworkObject.Behaviours, this);
+        internal int BehaviourIndex => NetworkObject != null ? Array.IndexOf(NetworkObject.Behaviours, this) : -1;
 
         /// <summary>
         /// Called by the woven start of each RPC method: true when the stand-in runs the body now,

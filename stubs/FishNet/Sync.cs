@@ -82,8 +82,6 @@ namespace FishNet.Object.Synchronizing
         {
             if (!EqualityComparer<T>.Default.Equals(_value, _initial)) Raise(_initial, _value, false);
         }
-
-        public override string ToString() => _value?.ToString();
     }
 
     public class SyncList<T> : SyncBase
