@@ -292,9 +292,15 @@ public static class NetworkSpawnTool
             InstanceFinder.ServerManager.RegisterBroadcast<SpawnRequestMsg>(OnReceiveSpawnRequest);
     }
 
-    private static void OnReceiveSpawnRequest(NetworkConnection conn, SpawnRequestMsg msg, Channel channel)
+    // 正在为其生成 Player 的连接，生成完成前的重复申请一律不理
+    private static readonly HashSet<int> _playerSpawnsPending = new HashSet<int>();
+
+    private static async void OnReceiveSpawnRequest(NetworkConnection conn, SpawnRequestMsg msg, Channel channel)
     {
-        Spawn(msg.address, conn).Forget();
+        // 客户端只能申请自己的 Player，且每个连接只拥有一个
+        if (msg.address != "Player" || conn.FirstObject != null || !_playerSpawnsPending.Add(conn.ClientId)) return;
+        await Spawn(msg.address, conn);
+        _playerSpawnsPending.Remove(conn.ClientId);
     }
 
     public static void ClientRequestSpawn(string address)

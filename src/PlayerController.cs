@@ -304,7 +304,8 @@ public class PlayerController : NetworkBehaviour
     {
         bool canAim = weaponManager == null || weaponManager.IsWeaponReadyToFire();
         bool isSniper = weaponManager != null && weaponManager.currentWeapon != null && weaponManager.currentWeapon.bullettype == Bullettype.Sniper;
-        if (canAim || Input.GetMouseButtonUp(1)) _forceUnAim = false;
+        // 强制收镜（狙击开火）一直保持到松开右键
+        if (!Input.GetMouseButton(1)) _forceUnAim = false;
 
         bool sniperAimAllowed = isSniper ? (canAim && !_forceUnAim) : true;
 

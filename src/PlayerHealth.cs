@@ -184,8 +184,10 @@ public class PlayerHealth : NetworkBehaviour
 
     private void OnDeathStateChanged(bool oldVal, bool newVal, bool asServer)
     {
-        // Ignores callbacks where the value did not change.
+        // Ignores callbacks where the value did not change. On a host it fires once as server and
+        // once as client; only the server pass is kept there.
         if (oldVal == newVal) return;
+        if (base.IsServerStarted && !asServer) return;
         if (newVal) {
             if (_animator != null) {
                 // Clears the opposite trigger so a pending Respawn cannot fire right after Die.

@@ -72,10 +72,10 @@ public class PlayerTeamSetup : NetworkBehaviour
     {
         // 1. 异步获取本地 MapManager 的坐标表
         MapManager map = FindObjectOfType<MapManager>();
-        // Polls every frame until a MapManager exists. This never ends if none ever appears.
+        // Polls every frame until a MapManager exists, or until this player is destroyed.
         while (map == null) {
             map = FindObjectOfType<MapManager>();
-            await UniTask.Yield();
+            await UniTask.Yield(this.GetCancellationTokenOnDestroy());
         }
 
         // Slots 0–4 use blueSpawns[slot] and 5–9 use redSpawns[slot - 5]. For example, slot 7 maps
@@ -95,8 +95,8 @@ public class PlayerTeamSetup : NetworkBehaviour
             transform.position = targetPoint.position;
             transform.rotation = targetPoint.rotation;
             
-            // 等待下一帧
-            await UniTask.Yield(); 
+            // 等待下一帧（玩家被销毁则中止）
+            await UniTask.Yield(this.GetCancellationTokenOnDestroy()); 
         }
 
         // 4. 动作完成，恢复物理检测

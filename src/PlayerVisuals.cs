@@ -21,8 +21,8 @@ public class PlayerVisuals : NetworkBehaviour
         if (_health != null) _health.isInvincible.OnChange += OnStateChanged<bool>;
         if (_teamSetup != null) _teamSetup.assignedSlotIndex.OnChange += OnStateChanged<int>;
 
-        // The first update usually runs before the local player's slot is known and returns early.
-        // This delayed call retries it.
+        // The first update usually runs before the local player's slot is known. Until it is known,
+        // each update retries half a second later.
         Invoke(nameof(UpdateVisuals), 0.5f);
     }
 
@@ -32,9 +32,9 @@ public class PlayerVisuals : NetworkBehaviour
     {
         if (_instancedMats == null || _teamSetup == null) return;
         var firstObj = ClientManager.Connection.FirstObject;
-        if (firstObj == null) return;
+        if (firstObj == null) { Invoke(nameof(UpdateVisuals), 0.5f); return; }
         var myTeamSetup = firstObj.GetComponent<PlayerTeamSetup>();
-        if (myTeamSetup == null || myTeamSetup.assignedSlotIndex.Value == -1) return;
+        if (myTeamSetup == null || myTeamSetup.assignedSlotIndex.Value == -1) { Invoke(nameof(UpdateVisuals), 0.5f); return; }
 
         // Only equality of the two flags is used. Slots 2 and 4 are allies, and slots 2 and 7 are
         // enemies.
@@ -66,6 +66,8 @@ public class PlayerVisuals : NetworkBehaviour
     }
 
     private void OnDestroy() {
+        // The per-renderer copies from Renderer.materials are not freed with the object.
+        if (_instancedMats != null) foreach (Material mat in _instancedMats) Destroy(mat);
         if (_health != null) _health.isInvincible.OnChange -= OnStateChanged<bool>;
         if (_teamSetup != null) _teamSetup.assignedSlotIndex.OnChange -= OnStateChanged<int>;
     }

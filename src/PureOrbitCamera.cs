@@ -146,8 +146,8 @@ public class PureOrbitCamera : MonoBehaviour
 
         // ADS 过渡逻辑
         float lerpDuration = Time.deltaTime * adsTransitionSpeed;
-        currentDistance = Mathf.Lerp(currentDistance, baseDistance, lerpDuration);
-        currentOffset = Vector3.Lerp(currentOffset, shoulderOffset, lerpDuration);
+        currentDistance = Mathf.Lerp(currentDistance, isAiming ? aimDistance : baseDistance, lerpDuration);
+        currentOffset = Vector3.Lerp(currentOffset, isAiming ? aimOffset : shoulderOffset, lerpDuration);
         currentFOV = Mathf.Lerp(currentFOV, isAiming ? aimFOV : baseFOV, lerpDuration);
 
         if (selfCamera != null)

@@ -36,10 +36,12 @@ public class UIManager : MonoBehaviour
     [Header("受击反馈 UI")]
     [SerializeField] private Image damageOverlay;
     private CancellationTokenSource _damageFadeCts;
+    private CancellationTokenSource _damageFadeLinkedCts; // 与销毁令牌相连，换下时释放，免得留在销毁令牌上
 
     [Header("无敌进度条 UI")]
     [SerializeField] private GameObject invincibilityPanel;      // 进度条面板
     [SerializeField] private Image invincibilityProgressBar;     // 进度条图片
+    private int _invincibilityRun; // 最新一次倒计时的编号
 
     private string briefingPanelAddress = "BriefingPanel"; // Addressables 名字/标签
     
@@ -212,16 +214,17 @@ public class UIManager : MonoBehaviour
             {
                 _damageFadeCts.Cancel();
                 _damageFadeCts.Dispose();
+                _damageFadeLinkedCts.Dispose();
             }
 
             _damageFadeCts = new CancellationTokenSource();
             // Also cancels on destroy, so the loop stops before touching a destroyed overlay.
-            var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(
+            _damageFadeLinkedCts = CancellationTokenSource.CreateLinkedTokenSource(
                 _damageFadeCts.Token, 
                 this.GetCancellationTokenOnDestroy()
             );
 
-            FadeDamageOverlayAsync(linkedCts.Token).Forget();
+            FadeDamageOverlayAsync(_damageFadeLinkedCts.Token).Forget();
         }
     }
 
@@ -260,13 +263,14 @@ public class UIManager : MonoBehaviour
     {
         if (invincibilityPanel != null && invincibilityProgressBar != null)
         {
-            // 【不停止上一个任务】每次调用启动新的倒计时，直接覆盖视觉显示
+            // 每次调用启动新的倒计时并接管显示，旧的倒计时随即退出且不再隐藏面板
             UpdateInvincibilityBarAsync(duration, this.GetCancellationTokenOnDestroy()).Forget();
         }
     }
 
     private async UniTaskVoid UpdateInvincibilityBarAsync(float duration, CancellationToken token)
     {
+        int run = ++_invincibilityRun;
         invincibilityPanel.SetActive(true);
         invincibilityProgressBar.fillAmount = 1f;
 
@@ -276,7 +280,7 @@ public class UIManager : MonoBehaviour
 
         try
         {
-            while (timer > 0f)
+            while (timer > 0f && run == _invincibilityRun)
             {
                 timer -= Time.deltaTime;
                 // This is the remaining fraction; 1.5 s left of 3 s gives 0.5.
@@ -291,8 +295,8 @@ public class UIManager : MonoBehaviour
         finally
         {
             // Runs both on normal end and on cancel; the check covers a panel that is already
-            // destroyed.
-            if (invincibilityPanel != null) invincibilityPanel.SetActive(false);
+            // destroyed, and a newer countdown keeps the panel.
+            if (invincibilityPanel != null && run == _invincibilityRun) invincibilityPanel.SetActive(false);
         }
     }
 

@@ -39,6 +39,8 @@ public class WeaponManager : NetworkBehaviour
     [Header("射击层级过滤")]
     [Tooltip("子弹只能打中哪些层？请在这里只勾选 Map 和 HitBox！")]
     public LayerMask hitMask;
+    [Tooltip("服务器判定：开火起点（射手的相机）离射手肩部的最远距离，超出则不认这一枪")]
+    public float maxFireOriginDistance = 5f;
 
     private PlayerController _pc;
     private PlayerHealth _health;
@@ -356,6 +358,8 @@ public class WeaponManager : NetworkBehaviour
 public void RpcFire(Vector3 origin, Vector3 direction, Vector3 clientHitPos, Vector3 clientHitNorm)
 {
     if (!currentWeapon || currentWeapon.currentAmmo.Value <= 0 || Time.time < _serverNextFireTime - 0.05f) return;
+    // 起点由客户端给出，必须落在射手自己身边（相机轨道范围内）
+    if (Vector3.Distance(origin, transform.position + Vector3.up * aimHeightOffset) > maxFireOriginDistance) return;
     _serverNextFireTime = Time.time + currentWeapon.fireRate;
 
     uint clientTick = TimeManager.LastPacketTick.Value();
@@ -371,8 +375,8 @@ public void RpcFire(Vector3 origin, Vector3 direction, Vector3 clientHitPos, Vec
 
     currentWeapon.currentAmmo.Value--;
 
-    // 🔥 核心修复 2：将无头子弹判定回退到绝对安全的全量 Mask (-5)，杜绝 NRE 闪退
-    int hitCount = Physics.RaycastNonAlloc(origin, direction, hitBuffer, currentWeapon.fireRange, -5);
+    // 🔥 核心修复 2：服务器与客户端用同一个 hitMask，不在客户端看不见的层上挡下子弹
+    int hitCount = Physics.RaycastNonAlloc(origin, direction, hitBuffer, currentWeapon.fireRange, hitMask);
 
     Vector3 finalHitPos = clientHitPos;
     Vector3 finalHitNorm = clientHitNorm;

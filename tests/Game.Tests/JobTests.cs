@@ -254,6 +254,7 @@ public class JobTests : System.IDisposable
             host.Do("key Alpha2; wait 1; mouse 1 down; wait 1");
             string screen = host.Screen();
             Assert.Contains("fov=35.0", screen);
+            Assert.Contains("camera pos=(-0.30, 0.56, -4.43)", screen);
             Assert.Contains("AimGunCrosshair [image", screen);
             Assert.DoesNotContain("Body [render pos=(0.00", screen);
             host.Do("mouse 1 up; key Alpha3; wait 1; mouse 1 down; wait 1");
@@ -271,6 +272,7 @@ public class JobTests : System.IDisposable
         var (host, client) = Battle();
         using (host) using (client)
         {
+            int clientTeleports = client.Log.Split("已空投至基地阵列 5").Length;
             host.Do("key Alpha2; wait 1; " + AimTorso + "; " + Shots(4));
             string hurt = client.Watch(6);
             Assert.Contains("HealthText [text \"20 / 100\" color=#FF0000FF]", hurt);
@@ -285,6 +287,12 @@ public class JobTests : System.IDisposable
             Assert.Contains("InvincibilityBar [image", back);
             Assert.Contains("Body [render pos=(-0.50, 0.00, 3.00)", back);
             Assert.Contains("_RimColor=#FFCC00FF", host.Screen());
+            // The host's own player respawns as a client's does, though a host sees each change twice.
+            clientTeleports = client.Log.Split("已空投至基地阵列 5").Length - clientTeleports;
+            int hostTeleports = host.Log.Split("已空投至基地阵列 0").Length;
+            client.Do("key Alpha2; wait 1; " + AimTorso + "; " + Shots(5)).Screen();
+            host.Do("wait 3.5").Screen();
+            Assert.Equal(clientTeleports, host.Log.Split("已空投至基地阵列 0").Length - hostTeleports);
         }
     }
 
@@ -413,6 +421,9 @@ public class JobTests : System.IDisposable
         Assert.Contains("Body [render pos=(-0.50, 0.00, 3.00) _RimColor=#00000000 _RimPower=3.0", screen);
         Assert.Contains("Body [render pos=(0.00, 0.00, -3.00) _RimColor=#FF0000FF _RimPower=4.0", screen);
         Assert.Contains("Body [render pos=(4.00, 0.00, -3.00) _RimColor=#3399FFFF _RimPower=6.0", host.Do("wait 0.6").Screen());
+        string late = ally.Do("wait 0.6").Screen();
+        Assert.Contains("Body [render pos=(0.00, 0.00, -3.00) _RimColor=#3399FFFF", late);
+        Assert.Contains("Body [render pos=(-0.50, 0.00, 3.00) _RimColor=#FF0000FF", late);
     }
 
     [Fact]

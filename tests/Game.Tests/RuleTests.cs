@@ -183,12 +183,16 @@ public class RuleTests
         var shooter = Player(new Vector3(20, 0, 0), 0, owner);
         var mate = Player(new Vector3(20, 0, 3), 1);
         var enemy = Player(new Vector3(20, 0, 6), 5);
+        // A collider on a layer outside the hit mask stops the server's ray no more than the client's.
+        var glass = new GameObject("Glass");
+        glass.AddComponent<BoxCollider>().size = new Vector3(2, 2, 1);
+        glass.transform.position = new Vector3(20, 1, 4.5f);
         var wm = shooter.GetComponent<WeaponManager>();
         wm.currentWeapon.currentAmmo.Value = 30;
         Call(wm, "RpcFire", owner, new Vector3(20, 1.2f, -1), Vector3.forward, Vector3.zero, Vector3.zero);
         Assert.Equal(29, wm.currentWeapon.currentAmmo.Value);
         Assert.Equal(new[] { 100, 100, 80 }, new[] { shooter, mate, enemy }.Select(g => g.GetComponent<PlayerHealth>().currentHealth.Value));
-        foreach (var g in new[] { shooter, mate, enemy }) Object.Destroy(g);
+        foreach (var g in new[] { shooter, mate, enemy, glass }) Object.Destroy(g);
         Frames(1);
     }
 
