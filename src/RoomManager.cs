@@ -163,7 +163,6 @@ public class RoomManager : NetworkBehaviour
     [ServerRpc(RequireOwnership = false)]
     public void CmdJoinInProgress(string playerName, FishNet.Connection.NetworkConnection conn = null)
     {
-        if (!isGameStarted.Value) return; // 只有开打后才能中途加入
         if (!IsCallerName(playerName, conn)) return;
         // The caller's seat goes straight to 3, and only this connection is told to enter the
         // game.
