@@ -272,7 +272,7 @@ public class JobTests : System.IDisposable
         var (host, client) = Battle();
         using (host) using (client)
         {
-            int clientTeleports = client.Log.Split("已空投至基地阵列 5").Length;
+            int clientBefore = client.Log.Split("已空投至基地阵列 5").Length;
             host.Do("key Alpha2; wait 1; " + AimTorso + "; " + Shots(4));
             string hurt = client.Watch(6);
             Assert.Contains("HealthText [text \"20 / 100\" color=#FF0000FF]", hurt);
@@ -288,7 +288,7 @@ public class JobTests : System.IDisposable
             Assert.Contains("Body [render pos=(-0.50, 0.00, 3.00)", back);
             Assert.Contains("_RimColor=#FFCC00FF", host.Screen());
             // The host's own player respawns as a client's does, though a host sees each change twice.
-            clientTeleports = client.Log.Split("已空投至基地阵列 5").Length - clientTeleports;
+            int clientTeleports = client.Log.Split("已空投至基地阵列 5").Length - clientBefore;
             int hostTeleports = host.Log.Split("已空投至基地阵列 0").Length;
             client.Do("key Alpha2; wait 1; " + AimTorso + "; " + Shots(5)).Screen();
             host.Do("wait 3.5").Screen();
