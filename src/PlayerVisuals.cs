@@ -38,15 +38,15 @@ public class PlayerVisuals : NetworkBehaviour
 
         // Only equality of the two flags is used. Slots 2 and 4 are allies, and slots 2 and 7 are
         // enemies.
-        bool iAmRed = myTeamSetup.assignedSlotIndex.Value < 5;
-        bool targetIsRed = _teamSetup.assignedSlotIndex.Value < 5;
+        bool iAmBlue = myTeamSetup.assignedSlotIndex.Value < 5;
+        bool targetIsBlue = _teamSetup.assignedSlotIndex.Value < 5;
 
         // Invincibility takes priority over the own, ally and enemy colours.
         if (_health != null && _health.isInvincible.Value) {
             ApplyShaderSettings(new Color(1, 0.8f, 0), 2.0f, 1.0f);
         } else if (base.IsOwner) {
             ApplyShaderSettings(Color.clear, 3.0f, 0.0f);
-        } else if (iAmRed == targetIsRed) {
+        } else if (iAmBlue == targetIsBlue) {
             ApplyShaderSettings(new Color(0.2f, 0.6f, 1.0f), 6.0f, 0.5f);
         } else {
             ApplyShaderSettings(Color.red, 4.0f, 1.0f);

@@ -126,18 +126,18 @@ public class RoomManager : NetworkBehaviour
         // Only a seated player who is ready can start the match.
         if (mySlotIndex == -1 || playerStates[mySlotIndex] != 2) return;
 
-        bool hasDefender = false, hasSurvivor = false;
+        bool hasBlueReady = false, hasRedReady = false;
         for (int i = 0; i < 10; i++)
         {
             if (playerStates[i] == 2)
             {
                 // Starting needs at least one ready seat in indices 0-4 and one in 5-9.
-                if (i < 5) hasDefender = true;
-                else hasSurvivor = true;
+                if (i < 5) hasBlueReady = true;
+                else hasRedReady = true;
             }
         }
 
-        if (hasDefender && hasSurvivor)
+        if (hasBlueReady && hasRedReady)
         {
             // The flag is set before any seat changes, so a second start request returns at the
             // top.
