@@ -40,9 +40,8 @@ public class MainMenuUI : MonoBehaviour
         if (networkManager != null)
         {
             // 1. 确保 Transport 端口匹配（防止玩家连错房间）
-            var com = InstanceFinder.TransportManager.Transport;
             // Set before StartMatch so the connection attempt uses the chosen room's port.
-            com.SetPort(port);
+            InstanceFinder.TransportManager.Transport.SetPort(port);
 
             // 2. 安全保险：重置全局菜单状态
             UIPanelStack.Instance.ClearStack();

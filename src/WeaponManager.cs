@@ -139,7 +139,7 @@ public class WeaponManager : NetworkBehaviour
         Vector3 visualHitNormal = Vector3.zero;
 
         int hitCount = Physics.RaycastNonAlloc(fireRay, hitBuffer, currentWeapon.fireRange, hitMask);
-        bool fiendHit = false;
+        bool isPlayerHit = false;
 
         if (hitCount > 0)
         {
@@ -162,21 +162,21 @@ public class WeaponManager : NetworkBehaviour
                 {
                     visualHitPos = hitBuffer[i].point;
                     visualHitNormal = hitBuffer[i].normal;
-                    fiendHit = false;
+                    isPlayerHit = false;
                     break;
                 }
                 else
                 {
                     visualHitPos = hitBuffer[i].point;
                     visualHitNormal = hitBuffer[i].normal;
-                    fiendHit = true;
+                    isPlayerHit = true;
                     break;
                 }
             }
         }
 
         // 自己开火客户端立刻产生准星视觉爆发
-        currentWeapon.PlayFireEffectsLocally(visualHitPos, visualHitNormal, fiendHit, !isCurrentlyAiming);
+        currentWeapon.PlayFireEffectsLocally(visualHitPos, visualHitNormal, isPlayerHit, !isCurrentlyAiming);
 
         if (_pc.uIManager != null)
         {
@@ -420,8 +420,7 @@ public void RpcFire(Vector3 origin, Vector3 direction, Vector3 clientHitPos, Vec
             PlayerTeamSetup hTeam = hitBuffer[i].collider.GetComponentInParent<PlayerTeamSetup>();
             if (hTeam != null)
             {
-                int myTeam = _pc.GetComponent<PlayerTeamSetup>().assignedSlotIndex.Value;
-                bool mySide = myTeam < 5, tSide = hTeam.assignedSlotIndex.Value < 5;
+                bool mySide = myPlayerIndex < 5, tSide = hTeam.assignedSlotIndex.Value < 5;
                 if (mySide == tSide) continue; // 排放友军
             }
 
