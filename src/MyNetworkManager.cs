@@ -346,7 +346,7 @@ public static class NetworkSpawnTool
         
         if (parent != null)
         {
-            // 🚀 核心架构升级：不要用本地 GetComponent，必须由 FishNet 在网络身份证下挂载父级！
+            // 不要用本地 GetComponent，必须由 FishNet 在网络身份证下挂载父级！
             NetworkObject parentNob = parent.GetComponentInParent<NetworkObject>(true);
             if (parentNob != null)
             {

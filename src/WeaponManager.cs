@@ -8,8 +8,8 @@ using RootMotion.FinalIK;
 using UnityEngine;
 
 /// <summary>
-/// 武器管理器 (大一统时序排雷版)
-/// 彻底修复：手动开关应用层 IK 模块，消除横向相机下玩家身体大幅度扭曲变形的 BUG
+/// 武器管理器
+/// 手动开关应用层 IK 模块，消除横向相机下玩家身体大幅度扭曲变形的 BUG
 /// </summary>
 public class WeaponManager : NetworkBehaviour
 {
@@ -134,7 +134,7 @@ public class WeaponManager : NetworkBehaviour
 
         Ray fireRay = mainCam.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f));
         
-        // 🔥 修复点：用来存 HUD 视觉表现
+        // 用来存 HUD 视觉表现
         Vector3 visualHitPos = Vector3.zero;
         Vector3 visualHitNormal = Vector3.zero;
 
@@ -221,7 +221,7 @@ public class WeaponManager : NetworkBehaviour
 
         if (!hasWeapon && !isReloading) { DisableAllIK(); return; }
 
-        // --- 🔥 核心修复点：身体角度防崩锁 ---
+        // --- 身体角度防崩锁 ---
         Vector3 dirToTarget = (aimTargetProxy.position - transform.position).normalized;
         float angle = Vector3.Angle(transform.forward, dirToTarget);
         float targetIKMul = (angle > maxAimAngle) ? 0f : 1f;
@@ -284,7 +284,7 @@ public class WeaponManager : NetworkBehaviour
         if (index < 0 || index >= weaponInventory.Length || weaponInventory[index] == null) return;
         currentWeapon = weaponInventory[index];
 
-        // 【🔥 核心灵魂修复，硬屏蔽 141 行 NRE 闪退】：在双端服务器容器安全下，剥离 aimController 的引用
+        // 在双端服务器容器安全下，剥离 aimController 的引用
         if (!asServer)
         {
             if (fullBodyBipedIK != null)
@@ -375,7 +375,7 @@ public void RpcFire(Vector3 origin, Vector3 direction, Vector3 clientHitPos, Vec
 
     currentWeapon.currentAmmo.Value--;
 
-    // 🔥 核心修复 2：服务器与客户端用同一个 hitMask，不在客户端看不见的层上挡下子弹
+    // 服务器与客户端用同一个 hitMask，不在客户端看不见的层上挡下子弹
     int hitCount = Physics.RaycastNonAlloc(origin, direction, hitBuffer, currentWeapon.fireRange, hitMask);
 
     Vector3 finalHitPos = clientHitPos;
