@@ -36,7 +36,6 @@ public class UIManager : MonoBehaviour
     [Header("受击反馈 UI")]
     [SerializeField] private Image damageOverlay;
     private CancellationTokenSource _damageFadeCts;
-    private CancellationTokenSource _damageFadeLinkedCts; // 与销毁令牌相连，换下时释放，免得留在销毁令牌上
 
     [Header("无敌进度条 UI")]
     [SerializeField] private GameObject invincibilityPanel;      // 进度条面板
@@ -214,17 +213,13 @@ public class UIManager : MonoBehaviour
             {
                 _damageFadeCts.Cancel();
                 _damageFadeCts.Dispose();
-                _damageFadeLinkedCts.Dispose();
             }
 
-            _damageFadeCts = new CancellationTokenSource();
-            // Also cancels on destroy, so the loop stops before touching a destroyed overlay.
-            _damageFadeLinkedCts = CancellationTokenSource.CreateLinkedTokenSource(
-                _damageFadeCts.Token, 
-                this.GetCancellationTokenOnDestroy()
-            );
+            // Linked to the destroy token: it also cancels on destroy, so the loop stops before
+            // touching a destroyed overlay, and disposing it on the next hit unhooks it from that token.
+            _damageFadeCts = CancellationTokenSource.CreateLinkedTokenSource(this.GetCancellationTokenOnDestroy());
 
-            FadeDamageOverlayAsync(_damageFadeLinkedCts.Token).Forget();
+            FadeDamageOverlayAsync(_damageFadeCts.Token).Forget();
         }
     }
 
