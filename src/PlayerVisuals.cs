@@ -32,8 +32,7 @@ public class PlayerVisuals : NetworkBehaviour
     {
         if (_instancedMats == null || _teamSetup == null) return;
         var firstObj = ClientManager.Connection.FirstObject;
-        if (firstObj == null) { Invoke(nameof(UpdateVisuals), 0.5f); return; }
-        var myTeamSetup = firstObj.GetComponent<PlayerTeamSetup>();
+        var myTeamSetup = firstObj != null ? firstObj.GetComponent<PlayerTeamSetup>() : null;
         if (myTeamSetup == null || myTeamSetup.assignedSlotIndex.Value == -1) { Invoke(nameof(UpdateVisuals), 0.5f); return; }
 
         // Only equality of the two flags is used. Slots 2 and 4 are allies, and slots 2 and 7 are
